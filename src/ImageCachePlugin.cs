@@ -313,7 +313,11 @@ namespace Tizen.TV.Service.ImageCachePlugin
                     count--;
                 }
 
-                SaveCacheInfoDirectly();
+                // The same lock as the tasks that change cacheInfo.
+                lock (threadLock)
+                {
+                    SaveCacheInfoDirectly();
+                }
                 PluginLogger.I("");
             });
         }

@@ -111,9 +111,15 @@ public class ImageCachePluginTests : IDisposable
     public void SaveCacheInfoWaitsForPendingImages()
     {
         var plugin = NewPlugin();
-        plugin.AddImage(Url("a"), false);
+        int before = requests;
+        plugin.AddImageList(Names.Select(Url).ToList(), false);
+        Wait(() => requests > before);
         plugin.SaveCacheInfo();
-        Wait(() => Info.Contains(Url("a")));
+        Wait(() => Info.EndsWith("SAFEEND"));
+        Assert.Contains(Url("j"), Info);
+        plugin.AddImage(Url("big"), false);
+        plugin.SaveCacheInfo();
+        Wait(() => Info.Contains(Url("big")));
     }
 
     [Fact]
