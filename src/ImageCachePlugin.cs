@@ -486,7 +486,7 @@ namespace Tizen.TV.Service.ImageCachePlugin
             PluginLogger.I("fileCount = " + fileCount + ", deleteCount = " + deleteCount);
 
             // Starts at the oldest slot and walks forward with wrap, skipping slots that have no
-            // file. The loop ends only after deleteCount files have been found.
+            // file. The loop ends once deleteCount files have been found or every slot was visited.
             int index = cacheInfo.currentCount;
             List<string> namesForDelete = new List<string>();
             while (deleteCount > 0)
@@ -505,6 +505,10 @@ namespace Tizen.TV.Service.ImageCachePlugin
                 if (index >= cacheInfo.fileCountLimit)
                 {
                     index = 0;
+                }
+                if (index == cacheInfo.currentCount)
+                {
+                    break;
                 }
             }
 

@@ -228,6 +228,19 @@ public class ImageCachePluginTests : IDisposable
     }
 
     [Fact]
+    public void OverTheFolderLimitWithFewerSlotFilesThanToDeleteTheCacheGoesOn()
+    {
+        var plugin = NewPlugin(total: 1);
+        plugin.AddImageList(Enumerable.Range(0, 12).Select(i => Url("a") + "?" + i).ToList(), true);
+        Wait(() => Info.EndsWith("SAFEEND"));
+        foreach (string file in Directory.GetFiles(dir, "*.jpg"))
+            File.Delete(file);
+        plugin.AddImage(Url("big"), false);
+        plugin.ClearAll();
+        Wait(() => Info.Contains("\"hashDict\":{}"));
+    }
+
+    [Fact]
     public void AddImageListSkipsCachedUrls()
     {
         var plugin = NewPlugin();
