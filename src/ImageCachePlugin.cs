@@ -259,14 +259,22 @@ namespace Tizen.TV.Service.ImageCachePlugin
                                 continue;
                             }
 
-                            // Unlike AddImage, this path does not drop another url that still
-                            // holds this slot.
                             string fileName = cacheDirPath + "/" + cacheInfo.currentCount + IMAGE_POSTFIX;
                             PluginLogger.I("fileName = " + fileName);
                             imageBuffer = new ImageBuffer(url);
                             imageBuffer.SaveToFile(fileName);
 
                             PluginLogger.I("SaveToFile end");
+                            // As in AddImage, another url that still holds this slot is dropped.
+                            foreach (KeyValuePair<string, string> d in cacheInfo.hashDict)
+                            {
+                                if (d.Value == cacheInfo.currentCount.ToString())
+                                {
+                                    cacheInfo.hashDict.Remove(d.Key);
+                                    break;
+                                }
+                            }
+
                             // add hash pair
                             cacheInfo.hashDict.Add(url, cacheInfo.currentCount.ToString());
 

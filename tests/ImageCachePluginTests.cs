@@ -208,6 +208,10 @@ public class ImageCachePluginTests : IDisposable
         Cached(plugin, "c", "0.jpg");
         Assert.Equal(Url("a"), plugin.GetCachedImagePath(Url("a")));
         Assert.Equal(dir + "/1.jpg", plugin.GetCachedImagePath(Url("b")));
+        plugin.AddImageList(new List<string> { Url("d"), Url("e") }, false);
+        Cached(plugin, "e", "0.jpg");
+        Assert.Equal(Url("b"), plugin.GetCachedImagePath(Url("b")));
+        Assert.Equal(Url("c"), plugin.GetCachedImagePath(Url("c")));
     }
 
     [Theory]
