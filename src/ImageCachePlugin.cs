@@ -350,15 +350,18 @@ namespace Tizen.TV.Service.ImageCachePlugin
         {
             PluginLogger.I("url = " + url);
             string cachedUrl = url;
-            if (cacheInfo != null && cacheInfo.hashDict != null)
+            lock (threadLock)
             {
-                if (cacheInfo.hashDict.ContainsKey(url))
+                if (cacheInfo != null && cacheInfo.hashDict != null)
                 {
-                    cachedUrl = cacheDirPath + "/" + cacheInfo.hashDict[url] + IMAGE_POSTFIX;
-                    if(!File.Exists(cachedUrl))
+                    if (cacheInfo.hashDict.ContainsKey(url))
                     {
-                        PluginLogger.I("File not exist!!!");
-                        cachedUrl = url;
+                        cachedUrl = cacheDirPath + "/" + cacheInfo.hashDict[url] + IMAGE_POSTFIX;
+                        if(!File.Exists(cachedUrl))
+                        {
+                            PluginLogger.I("File not exist!!!");
+                            cachedUrl = url;
+                        }
                     }
                 }
             }
