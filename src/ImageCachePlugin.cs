@@ -143,7 +143,7 @@ namespace Tizen.TV.Service.ImageCachePlugin
             PluginLogger.I("");
             // The counter is raised on the calling thread before the task is queued, so
             // SaveCacheInfo sees pending work even before the task gets the lock.
-            addImageTaskCount++;
+            Interlocked.Increment(ref addImageTaskCount);
             Task.Run(() =>
             {
                 // use thread lock to avoid saving in download thread crash the app.
@@ -171,8 +171,11 @@ namespace Tizen.TV.Service.ImageCachePlugin
                             // will add again below with the newest index
                             if (cacheInfo.hashDict.ContainsKey(url))
                             {
-                                // delete the file for old image
-                                File.Delete(cacheDirPath + "/" + cacheInfo.hashDict[url] + IMAGE_POSTFIX);
+                                // delete the file for old image, unless it is the slot just written
+                                if (cacheInfo.hashDict[url] != cacheInfo.currentCount.ToString())
+                                {
+                                    File.Delete(cacheDirPath + "/" + cacheInfo.hashDict[url] + IMAGE_POSTFIX);
+                                }
                                 // Removing the old entry first keeps hashDict.Add below from
                                 // throwing on a duplicate key.
                                 cacheInfo.hashDict.Remove(url);
@@ -223,7 +226,7 @@ namespace Tizen.TV.Service.ImageCachePlugin
                     {
                         // Decremented in finally so the wait in SaveCacheInfo ends even when the
                         // download or save throws.
-                        addImageTaskCount--;
+                        Interlocked.Decrement(ref addImageTaskCount);
                     }
 
                     PluginLogger.I("release lock");
