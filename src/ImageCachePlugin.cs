@@ -75,7 +75,7 @@ namespace Tizen.TV.Service.ImageCachePlugin
             this.cacheDirPath = cacheDirPath;
             cacheFilePath = this.cacheDirPath + "/" + CACHE_FILE_NAME;
             // cacheInfo not exist, init it
-            bool needNew = false;
+            bool cacheDataValid = false;
             if (File.Exists(cacheFilePath))
             {
                 PluginLogger.I("cacheFile exist");
@@ -90,18 +90,18 @@ namespace Tizen.TV.Service.ImageCachePlugin
                         && fileCountLimit == cacheInfo.fileCountLimit)
                     {
                         PluginLogger.I("cache data valid");
-                        needNew = true;
+                        cacheDataValid = true;
                     }
                     else
                     {
                         PluginLogger.I("cache data init info changed");
-                        needNew = false;
+                        cacheDataValid = false;
                     }
                 }
             }
 
             // if cacheInfo not exist or params are not match, create a new cacheInfo
-            if (!needNew)
+            if (!cacheDataValid)
             {
                 PluginLogger.I("cache data is not exist or valid");
 
