@@ -4,7 +4,6 @@ using System.IO;
 using Tizen.TV.Service.SAFCommonPluginLog;
 using Tizen.TV.Service.SAFSdk;
 using Tizen.TV.FLUX;
-using Tizen.TV.Service.ImageCachePlugin;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
