@@ -17,7 +17,7 @@ namespace Tizen.TV.Service.ImageCachePlugin
         /// <summary>
         /// Serialized as a whole by JsonConvert into CACHE_FILE_NAME. Size limits are in kilobytes,
         /// and hashDict maps a url to its slot number as a string; the file name is that slot
-        /// number plus IMAGE_POSTFIX.
+        /// number plus imagePostfix.
         /// </summary>
         private class CacheInfo
         {
@@ -33,7 +33,7 @@ namespace Tizen.TV.Service.ImageCachePlugin
         private const string SAFE_END = "SAFEEND";
         private const string CACHE_FILE_NAME = "CacheInfo.data";
         private ImageBuffer imageBuffer;
-        private string IMAGE_POSTFIX = ".jpg";
+        private string imagePostfix = ".jpg";
         private string cacheDirPath = "";
         private string cacheFilePath = "";
 
@@ -132,7 +132,7 @@ namespace Tizen.TV.Service.ImageCachePlugin
             PluginLogger.I("ImagePostFix = " + ImagePostFix);
             if(!string.IsNullOrEmpty(ImagePostFix))
             {
-                IMAGE_POSTFIX = ImagePostFix;
+                imagePostfix = ImagePostFix;
             }
             return InitEnv(cacheDirPath, singleFileSizeLimit, totalFileSizeLimit, fileCountLimit);
         }
@@ -155,7 +155,7 @@ namespace Tizen.TV.Service.ImageCachePlugin
                     try
                     {
 
-                        string fileName = cacheDirPath + "/" + cacheInfo.currentCount + IMAGE_POSTFIX;
+                        string fileName = cacheDirPath + "/" + cacheInfo.currentCount + imagePostfix;
                         PluginLogger.I("fileName = " + fileName);
                         imageBuffer = new ImageBuffer(url);
                         // CheckFileSize deletes the file and returns true when it is over the
@@ -173,7 +173,7 @@ namespace Tizen.TV.Service.ImageCachePlugin
                                 // delete the file for old image, unless it is the slot just written
                                 if (cacheInfo.hashDict[url] != cacheInfo.currentCount.ToString())
                                 {
-                                    File.Delete(cacheDirPath + "/" + cacheInfo.hashDict[url] + IMAGE_POSTFIX);
+                                    File.Delete(cacheDirPath + "/" + cacheInfo.hashDict[url] + imagePostfix);
                                 }
                                 // Removing the old entry first keeps hashDict.Add below from
                                 // throwing on a duplicate key.
@@ -261,7 +261,7 @@ namespace Tizen.TV.Service.ImageCachePlugin
                                 continue;
                             }
 
-                            string fileName = cacheDirPath + "/" + cacheInfo.currentCount + IMAGE_POSTFIX;
+                            string fileName = cacheDirPath + "/" + cacheInfo.currentCount + imagePostfix;
                             PluginLogger.I("fileName = " + fileName);
                             imageBuffer = new ImageBuffer(url);
                             imageBuffer.SaveToFile(fileName);
@@ -358,7 +358,7 @@ namespace Tizen.TV.Service.ImageCachePlugin
                 {
                     if (cacheInfo.hashDict.ContainsKey(url))
                     {
-                        cachedUrl = cacheDirPath + "/" + cacheInfo.hashDict[url] + IMAGE_POSTFIX;
+                        cachedUrl = cacheDirPath + "/" + cacheInfo.hashDict[url] + imagePostfix;
                         if(!File.Exists(cachedUrl))
                         {
                             PluginLogger.I("File not exist!!!");
@@ -390,7 +390,7 @@ namespace Tizen.TV.Service.ImageCachePlugin
                             foreach (string name in cacheInfo.hashDict.Values)
                             {
                                 PluginLogger.I("Delete file " + name);
-                                File.Delete(cacheDirPath + "/" + name + IMAGE_POSTFIX);
+                                File.Delete(cacheDirPath + "/" + name + imagePostfix);
                             }
                             cacheInfo.hashDict.Clear();
                             cacheInfo.currentCount = 0;
@@ -505,7 +505,7 @@ namespace Tizen.TV.Service.ImageCachePlugin
             while (deleteCount > 0)
             {
                 PluginLogger.I("deleteCount = " + deleteCount + ",currentCount = " + index);
-                string fileName = cacheDirPath + "//" + index + IMAGE_POSTFIX;
+                string fileName = cacheDirPath + "//" + index + imagePostfix;
                 if (File.Exists(fileName))
                 {
                     PluginLogger.I("deletefile : " + fileName);
